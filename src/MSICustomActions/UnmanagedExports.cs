@@ -27,6 +27,7 @@ namespace MSICustomActions
             return false;
         }
 
+        [DllExport("CheckUninstallSurvey", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         private static bool CheckUninstallSurvey()
         {
             try
@@ -68,6 +69,7 @@ namespace MSICustomActions
             }        
         }
 
+        [DllExport("CopyAWSRegistry", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         private static bool CopyAWSRegistry()
         {
             try
@@ -96,6 +98,7 @@ namespace MSICustomActions
 
         }
 
+        [DllExport("BackupAlneZaRegistry", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         private static bool BackupAlneZaRegistry()
         {
             try
@@ -125,6 +128,7 @@ namespace MSICustomActions
 
         }
 
+        [DllExport("RemovePreviousVersions", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         private static bool RemovePreviousVersions()
         {
             try
@@ -170,6 +174,7 @@ namespace MSICustomActions
 
         }
 
+        [DllExport("callGA", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         [STAThread]
         private static string callGA(string pageName, string visitorID, string hid,string ts )
         {
