@@ -263,7 +263,7 @@ namespace MSICustomActions
             // If length eq 1 means the given path refers to a base key, like HKEY_CURRENT_USER or HKEY_LOCAL_MACHINE
             string baseKeyPath = keySplitParts[0];
             
-            string subKeyPath = keyPath.IndexOf('\\') == -1 ? keyPath : keyPath.Substring(keyPath.IndexOf('\\'));
+            string subKeyPath = keyPath.IndexOf('\\') == -1 ? keyPath : keyPath.Substring(keyPath.IndexOf('\\') + 1);
             try
             {
                 // A path with no separator can only name a root hive. It must equal the hive's
