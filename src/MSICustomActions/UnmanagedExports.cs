@@ -229,6 +229,7 @@ namespace MSICustomActions
                 request.Accept = "image/png,image/*";
                 // The response body is not read; sending the request is what records the hit.
                 WebResponse response = request.GetResponse();
+                response.Close();
 
                 // The caller gets the cache-buster that was sent on success, or "NA" if building
                 // the URL or the request threw.
