@@ -48,7 +48,7 @@ int32_t MsiEnumProductsA(int32_t index, char *productBuf)
     return ERROR_SUCCESS;
 }
 
-/* The file is read as single-byte text, so each character is widened to one UTF-16 unit. */
+/* The products file is single-byte text: UTF-16 arguments are narrowed and values widened, one unit a character. */
 static void narrow(const uint16_t *wide, char *text, int size)
 {
     int i;
