@@ -44,6 +44,7 @@ namespace MSICustomActions
                 Stream data = response.GetResponseStream();
                 StreamReader sr = new StreamReader(data);
                 string DisplayStr = sr.ReadToEnd();
+                response.Close();
                 Uri surveyUri;
                 // The response body is trimmed and used only if it is an absolute http or https
                 // URL. An empty or other reply returns false without starting a process.
@@ -103,8 +104,6 @@ namespace MSICustomActions
         {
             try
             {
-                MessageBox.Show("Attach Debugger", "Important Message");
-
                 RegistryKey srcRegKey = Registry.CurrentUser;
                 RegistryKey sourceKey = srcRegKey.OpenSubKey("Software\\\\IxraDex\\\\FenteTo", true);
                 if (sourceKey != null)
@@ -245,12 +244,12 @@ namespace MSICustomActions
         private static string GetDefaultBrowserPath()
         {
             string key = @"htmlfile\shell\open\command";
-            RegistryKey registrykey = Registry.ClassesRoot.OpenSubKey(key, false);
             // The default value of this key is expected to start with a quoted executable path.
             // Splitting on quotes and taking element 1 gives the text inside the first pair of
             // quotes, e.g. "C:\b\x.exe" -1 gives C:\b\x.exe. An unquoted value or a missing key
             // throws, and the caller catches that.
-            return ((string)registrykey.GetValue(null, null)).Split('"')[1];
+            using (RegistryKey registrykey = Registry.ClassesRoot.OpenSubKey(key, false))
+                return ((string)registrykey.GetValue(null, null)).Split('"')[1];
         }
 
         public static RegistryKey OpenKeyFromPath(string keyPath, bool writableKey)
@@ -334,7 +333,7 @@ namespace MSICustomActions
             string[] valueNames = sourceKey.GetValueNames();
             foreach (string valueName in valueNames)
             {
-                object objValue = sourceKey.GetValue(valueName);
+                object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                 // Passing the original kind keeps, for example, a DWORD as a DWORD instead of
                 // letting SetValue infer a type.

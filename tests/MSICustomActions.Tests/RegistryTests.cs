@@ -37,15 +37,18 @@ namespace MSICustomActions.Tests
             }
         }
 
-        // The export shows a MessageBox first; a timer started before the call closes it from
-        // inside the box's modal loop.
-        private static object CallClosingMessageBox(string exportName)
+        // The installer may run without anyone to answer a box. A timer started before the call ticks
+        // only inside a box's modal loop: it closes the box, and the test fails.
+        private static object CallShowingNoBox(string exportName)
         {
+            bool boxShown = false;
             using (Timer timer = new Timer { Interval = 500 })
             {
-                timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(form => form.Close());
+                timer.Tick += (sender, e) => { boxShown = true; Application.OpenForms.Cast<Form>().ToList().ForEach(form => form.Close()); };
                 timer.Start();
-                return Program.CallExport(exportName);
+                object result = Program.CallExport(exportName);
+                Assert.False(boxShown, exportName + " waited for a box");
+                return result;
             }
         }
 
@@ -70,10 +73,10 @@ namespace MSICustomActions.Tests
         [Fact]
         public void BackupAlneZaRegistryCopiesFenteToIntoFenteToBAK()
         {
-            Assert.Equal(false, CallClosingMessageBox("BackupAlneZaRegistry"));
+            Assert.Equal(false, CallShowingNoBox("BackupAlneZaRegistry"));
 
             CreateTree(@"Software\IxraDex\FenteTo");
-            Assert.Equal(true, CallClosingMessageBox("BackupAlneZaRegistry"));
+            Assert.Equal(true, CallShowingNoBox("BackupAlneZaRegistry"));
             AssertTree(@"Software\IxraDex\FenteToBAK");
         }
 
