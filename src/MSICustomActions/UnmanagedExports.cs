@@ -182,11 +182,11 @@ namespace MSICustomActions
                 // Generate a cachebuster for the GA tracking image
                 //We need a value that is random between 0 and 1 and then multiply with "2 147 483 647" so we can round it 
                 Random rand = new Random();
-                double a = rand.NextDouble(); //generate the random fraction
+                double randomFraction = rand.NextDouble(); //generate the random fraction
                 // NextDouble is in [0,1), so the result runs from 0 to 2147483646. For example,
                 // 0.5 gives 1073741823.
-                int num2 = (int)(a * 2147483647);
-                string cacheBuster = num2.ToString();
+                int randomNumber = (int)(randomFraction * int.MaxValue);
+                string cacheBuster = randomNumber.ToString();
                 Uri urlGAImage = null;
                 // Unknown page names fall through to the welcome page path. The "install" case
                 // sends an event hit (utmt=event) instead of a page path.
