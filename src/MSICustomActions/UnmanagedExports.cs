@@ -343,10 +343,10 @@ namespace MSICustomActions
             //For Each subKey
             //Create a new subKey on destinationKey
             //Call myself
-            valueNames = sourceKey.GetSubKeyNames();
+            string[] subKeyNames = sourceKey.GetSubKeyNames();
             // Subkeys are copied depth-first. CreateSubKey opens an existing destination subkey,
             // so values present in both are overwritten and extra destination entries stay.
-            foreach (string subKeyName in valueNames)
+            foreach (string subKeyName in subKeyNames)
             {
                 RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName, true);
                 RegistryKey destSubKey = destinationKey.CreateSubKey(subKeyName);
