@@ -1,9 +1,7 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using System.Windows.Forms;
 using System.Net;
 using System.IO;
 using System.Diagnostics;
